@@ -1,0 +1,70 @@
+namespace Elmerio.Node;
+
+public enum ElmerioUnit
+{
+    /// <summary>
+    /// No unit specified
+    /// </summary>
+    None,
+    /// <summary>
+    /// The code defines no conversion between related units such as Celsius and Kelvin, and no
+    /// scale is implied here; new units must be appended so stored values keep their meaning.
+    /// </summary>
+    Percent,
+    Permille,
+    Celsius,
+    Fahrenheit,
+    Kelvin,
+    Millimetre,
+    Centimetre,
+    Meter,
+    Mile,
+    Byte,
+    Kilobyte,
+    Megabyte,
+    Gigabyte,
+    Terabyte,
+    Hertz,
+    Kilohertz,
+    Megahertz,
+    Gigahertz,
+    Minute,
+    Hour,
+    Second,
+    Day,
+    Year,
+    Kilogram,
+    Tone,
+    Pound,
+    Atmosphere,
+    Bar,
+    Millibar,
+    Pascal,
+    Hectopascal,
+    Kilopascal,
+    Gigapascal,
+    Megapascal,
+    Psi,
+    Torr,
+    InHg,
+    CmHg,
+    Ampere,
+    Millivolt,
+    Volt,
+    Kilovolt,
+    Megavolt,
+    Lx,
+    Ppm,
+    Ppb,
+    UgPerM3,
+    Rssi,
+    dBm,
+    mW,
+    W,
+    kW,
+    MW,
+    GW,
+    kWh,
+    MWh,
+    GWh
+}
