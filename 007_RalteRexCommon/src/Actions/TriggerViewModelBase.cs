@@ -10,7 +10,6 @@ namespace RalteRex.Common.Actions
         public event EventHandler<SizeEditRequestEventArgs>? SizeEditRequested;
 
         // ...........................................................................
-        [property: ExcludeFromCodeCoverage]
         [ObservableProperty]
         private string description = "";
 

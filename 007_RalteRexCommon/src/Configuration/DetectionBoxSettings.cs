@@ -40,5 +40,12 @@ public enum DetectionBoxShape
     [Description("Box")] Box = 0,
     [Description("Corners")] Corners = 2,
     [Description("Dot")] Dot = 5,
-    [Description("Triangle")] Triangle = 6
+    [Description("Triangle")] Triangle = 6,
+    [Description("Ellipse")] Ellipse = 1,
+
+    // The same shapes under the names the renderer and the settings use.
+    Classic = Box,
+    Rectangle = Box,
+    OpenBrackets = Corners,
+    SquareCorners = Corners
 }

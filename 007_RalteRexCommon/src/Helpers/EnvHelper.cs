@@ -12,8 +12,13 @@ public static class EnvHelper
 
     public static string GetRootPath()
     {
-        // Every other path in this class is built under this fixed root.
-        return @"C:\RalteRex";
+        // Every other path in this class is built under this root: a fixed folder on Windows;
+        // elsewhere RALTEREX_ROOT, or a folder in the user's home.
+        if (OperatingSystem.IsWindows())
+            return @"C:\RalteRex";
+        return Environment.GetEnvironmentVariable("RALTEREX_ROOT") is { Length: > 0 } root
+            ? root
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ralterex");
     }
 
     public static string GetTempPath()
@@ -96,14 +101,12 @@ public static class EnvHelper
         var currentPathValue = Environment.GetEnvironmentVariable("PATH");
         if (currentPathValue != null)
         {
-            // PATH separator is always ";", per this method's long-standing contract
-            // (Path.PathSeparator would be ":" on a non-Windows host).
-            var pathList = currentPathValue.Split(";").ToList();
+            var pathList = currentPathValue.Split(Path.PathSeparator).ToList();
             // Substring match with ordinal, case-sensitive comparison, so every entry containing
             // the text is removed, not only exact matches.
             pathList.RemoveAll(p => p.Contains(pathToRemove));
 
-            var newPathValue = string.Join(";", pathList);
+            var newPathValue = string.Join(Path.PathSeparator, pathList);
             Environment.SetEnvironmentVariable("PATH", newPathValue);
         }
     }
@@ -139,9 +142,13 @@ public static class EnvHelper
         if (string.IsNullOrEmpty(path))
             return null;
 
+        // Programs carry no ".exe" outside Windows.
+        if (!OperatingSystem.IsWindows() && exeFileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            exeFileName = exeFileName[..^4];
+
         // Empty entries such as those from ";;" are skipped, and each entry is trimmed before
         // combining.
-        foreach (var folder in path.Split(';', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var folder in path.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {
@@ -175,8 +182,7 @@ public static class EnvHelper
         if (currentPathValue == null)
             throw new InvalidOperationException("PATH environment variable is not set.");
 
-        // PATH separator is always ";", per the method's long-standing contract.
-        var pathList = currentPathValue.Split(";").ToList();
+        var pathList = currentPathValue.Split(Path.PathSeparator).ToList();
 
         foreach (var componentList in toInsert)
         {
@@ -196,7 +202,7 @@ public static class EnvHelper
             pathList.Insert(0, newPath);
         }
 
-        var newPathValue = string.Join(";", pathList);
+        var newPathValue = string.Join(Path.PathSeparator, pathList);
         Environment.SetEnvironmentVariable("PATH", newPathValue);
     }
 }

@@ -80,7 +80,7 @@ public sealed class LogRingBuffer
             // Nothing newer than the caller's cursor: return the cursor to pass next time without
             // copying.
             if (_count == 0 || afterSequence >= _records[ ( _head + _count - 1 ) % _records.Length ].Sequence)
-                return _nextSequence;
+                return _nextSequence - 1;
 
             // Sequences are dense, so the slot is direct arithmetic from the first kept
             // record's sequence rather than a scan.
@@ -95,7 +95,7 @@ public sealed class LogRingBuffer
                 if (filter is null || filter(record)) into.Add(record);
             }
 
-            return _nextSequence;
+            return _nextSequence - 1;
         }
     }
 

@@ -9,4 +9,10 @@ public enum StreamSourceKind
     Auto,
     Hls,
     Rtsp,
+    /// <summary>A plain media URL the provider plays as it is.</summary>
+    Direct,
+    /// <summary>An HLS media playlist.</summary>
+    HlsPlaylist,
+    /// <summary>An HLS playlist listing variants of several qualities.</summary>
+    HlsMultivariantPlaylist,
 }

@@ -85,7 +85,16 @@ public enum ObjectDetectorState
     DownloadingDependencies,
     Preparing,
     Running,
-    Error
+    Error,
+    NotLoaded,
+    Ready,
+    ModelDownloading,
+    AwaitInitialization,
+    Idle,
+    // The same states under the names the trigger view reads.
+    Downloading = DownloadingDependencies,
+    Extracting = ExtractingDependencies,
+    LoadingModel = Loading
 }
 
 public enum ObjectMotionState
