@@ -25,7 +25,7 @@ public static class RemoteTestHooks
     public static double LinkQueueMs { get; set; } = 300;
 
     /// <summary>
-    /// Each key maps to a pair of counters; the shown code never writes them.
+    /// Packets and bytes sent per kind of traffic while the link is emulated.
     /// </summary>
-    public static readonly ConcurrentDictionary<string, (long, long)> LinkTraffic = new();
+    public static readonly ConcurrentDictionary<string, (long Packets, long Bytes)> LinkTraffic = new();
 }

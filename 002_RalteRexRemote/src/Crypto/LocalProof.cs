@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 
 namespace RalteRex.Remote.Crypto;
 
-/// <summary>The pairing secret, DPAPI-protected on Windows. RalteRex runs per-user, which
+/// <summary>The pairing secret, DPAPI-protected on Windows, elsewhere in a file only the user can read. RalteRex runs per-user, which
 /// is the boundary that matters; this is a file, not a service session.</summary>
 public sealed class RemoteIdentity : IDisposable
 {
@@ -104,7 +104,15 @@ public sealed class RemoteIdentity : IDisposable
         finally { CryptographicOperations.ZeroMemory(room); CryptographicOperations.ZeroMemory(push); }
         // Write to a temp file and rename it so a crash never leaves a half-written identity file.
         var tmp = path + ".tmp";
-        File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(stored, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows())
+        {
+            // Without DPAPI the file itself is the protection: it is created readable by this user only.
+            File.Delete(tmp);
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        }
+        using (var file = new FileStream(tmp, options))
+            System.Text.Json.JsonSerializer.Serialize(file, stored, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
         File.Move(tmp, path, overwrite: true);
     }
 
@@ -112,8 +120,8 @@ public sealed class RemoteIdentity : IDisposable
     {
         if (!OperatingSystem.IsWindows())
         {
-            // Refuse rather than write the keys in the clear.
-            throw new PlatformNotSupportedException("DPAPI");
+            // No DPAPI here: Save keeps the file readable by this user only (mode 0600).
+            return Convert.ToBase64String(secret);
         }
         return Convert.ToBase64String(ProtectedData.Protect(secret, Entropy, DataProtectionScope.CurrentUser));
     }
@@ -123,7 +131,7 @@ public sealed class RemoteIdentity : IDisposable
     /// </summary>
     private static byte[] Unprotect(string blob)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("DPAPI");
+        if (!OperatingSystem.IsWindows()) return Convert.FromBase64String(blob);
         return ProtectedData.Unprotect(Convert.FromBase64String(blob), Entropy, DataProtectionScope.CurrentUser);
     }
 

@@ -7,7 +7,7 @@ internal sealed record CameraDto(
     Guid Id,
     string Name,
     bool Online,
-    string Codec,
+    string? Codec,
     int Width,
     int Height,
     bool Supported);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RalteRex.Remote.Devices;
 using System.Text.Json.Serialization;
 
 namespace RalteRex.Remote.Sessions;

@@ -1,7 +1,9 @@
 namespace RalteRex.Remote.Sessions;
 
 using System.Collections.Generic;
+using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 
 // ---- Source-generated serializer context ------------------------------------
 
@@ -43,4 +45,29 @@ using System.Text.Json.Serialization;
 [JsonSerializable(typeof(StreamQualityEvent))]
 [JsonSerializable(typeof(StreamMovedEvent))]
 [JsonSerializable(typeof(DetectionsEvent))]
-internal sealed partial class RemoteJson : JsonSerializerContext;
+internal sealed partial class RemoteJson : JsonSerializerContext
+{
+    /// <summary>The answer to request <paramref name="id"/>: <c>{"id":…,"result":…}</c>.</summary>
+    public static string Reply<T>(long id, T value, JsonTypeInfo<T> info) =>
+        Envelope(w => { w.WriteNumber("id", id); w.WritePropertyName("result"); JsonSerializer.Serialize(w, value, info); });
+
+    /// <summary>A refused request: <c>{"id":…,"error":"…"}</c>.</summary>
+    public static string Error(long id, string message) =>
+        Envelope(w => { w.WriteNumber("id", id); w.WriteString("error", message); });
+
+    /// <summary>Something the phone did not ask for: <c>{"event":"…","data":…}</c>.</summary>
+    public static string Event<T>(string name, T value, JsonTypeInfo<T> info) =>
+        Envelope(w => { w.WriteString("event", name); w.WritePropertyName("data"); JsonSerializer.Serialize(w, value, info); });
+
+    private static string Envelope(Action<Utf8JsonWriter> write)
+    {
+        var buffer = new System.Buffers.ArrayBufferWriter<byte>();
+        using (var w = new Utf8JsonWriter(buffer))
+        {
+            w.WriteStartObject();
+            write(w);
+            w.WriteEndObject();
+        }
+        return System.Text.Encoding.UTF8.GetString(buffer.WrittenSpan);
+    }
+}
