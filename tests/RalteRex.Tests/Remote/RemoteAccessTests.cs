@@ -65,16 +65,16 @@ public sealed class RemoteAccessTests : IAsyncLifetime
     public async Task WrongPairingSecretIsRefused()
     {
         var (pcPublic, secret) = ScriptedPhone.ReadPairingLink(_service.StartPairing().Link);
-        var requests = new List<string>();
-        _service.PairingRequested += r => { lock (requests) requests.Add(r.DeviceName); };
+        var first = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _service.PairingRequested += r => first.TrySetResult(r.DeviceName);
         var phone = await Phone();
 
-        // Frames of one connection are handled in order: the wrong secret first, then the right one.
+        // Frames of one connection are handled in order: the wrong secret first, then the right one,
+        // which would find the pairing used up had the wrong one been taken.
         phone.SendPair1(pcPublic, new byte[32], "Intruder");
         phone.SendPair1(pcPublic, secret, "Test phone");
-        await phone.ReadPair2Async();
 
-        lock (requests) Assert.Equal(["Test phone"], requests);
+        Assert.Equal("Test phone", await first.Task.WaitAsync(ScriptedPhone.Timeout));
     }
 
     [Fact]
