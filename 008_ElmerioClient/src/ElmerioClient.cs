@@ -7,8 +7,6 @@ using Elmerio.Client.Settings;
 using Elmerio.Client.Thing;
 using Elmerio.Connection;
 using Elmerio.Connection.DomainObjects;
-using Elmerio.Connection.DomainObjects.MQTT;
-using Elmerio.DomainObjects;
 using System.Threading;
 using System.Threading.Tasks;
 using Elmerio.Client.Functions;
@@ -31,16 +29,29 @@ public class ElmerioClient : IElmerioClient
     /// Creates a user.
     /// </summary>
     /// <param name="userConfiguration">The configuration to create the user.</param>
-    /// <param name="failOnNetworkError"> When true it will throw if the user creation could not be sent to the server. When false it will return a user that is marked as NotCreated</param>
+    /// <param name="failOnNetworkError">Not used yet: a network error is always returned as a failure.</param>
     public async Task<UserCreationResult> CreateUser(
         UserConfiguration userConfiguration,
         bool failOnNetworkError = true,
         CancellationToken cancellationToken = default)
     {
-        // No request is sent here; the result always reports NotCreated, whatever
-        // failOnNetworkError is.
-        var session = new ElmerioUser(userConfiguration, ElmerioUserCreationResult.Good);
-        return new UserCreationResult(session, ElmerioUserCreationResult.NotCreated);
+        // The user connects and logs in; the session token comes with the login ack, which is
+        // handled before Start returns.
+        var user = new ElmerioUser(userConfiguration);
+        string? sessionToken = null;
+        void OnAuthenticated(object? sender, UserAuthenticatedArgs args) => sessionToken = args.SessionToken;
+        user.Authenticated += OnAuthenticated;
+        var resultType = await user.Start(cancellationToken);
+        user.Authenticated -= OnAuthenticated;
+
+        if (resultType == ElmerioConnectionResultType.Success)
+        {
+            return UserCreationResult.Success(user, sessionToken);
+        }
+
+        // A failed user is shut down so that it stops any reconnect it has scheduled.
+        await user.Shutdown();
+        return UserCreationResult.Failure(resultType);
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ using Elmerio.Api;
 using Elmerio.Api.Enums;
 using Elmerio.Api.Login;
 using Elmerio.Api.Login.Credentials;
-using Elmerio.Api.Transport;
 using Elmerio.Connection.DomainObjects;
 using Elmerio.Connection.Helpers;
 using Elmerio.Common;

@@ -21,9 +21,9 @@ namespace Elmerio.Connection
             // ArgumentOutOfRangeException.
             switch (credential.Type)
             {
-                case CredentialType.UserPassword:
-                    var userCredential = (UserPasswordCredential) credential;
-                    return "u-" + userCredential.UserName;
+                case CredentialType.UsernamePassword:
+                    var userCredential = (UsernamePasswordCredential) credential;
+                    return "u-" + userCredential.Username;
                 case CredentialType.DeviceToken:
                     // Device clients share one fixed value here, since the token is not part of
                     // the id.
@@ -45,11 +45,11 @@ namespace Elmerio.Connection
         {
             switch (elmerioCredential.Type)
             {
-                case CredentialType.UserPassword:
-                    var userCredential = (UserPasswordCredential) elmerioCredential;
+                case CredentialType.UsernamePassword:
+                    var userCredential = (UsernamePasswordCredential) elmerioCredential;
                     return new MqttCredential
                     {
-                        UserName = userCredential.UserName,
+                        UserName = userCredential.Username,
                         Password = userCredential.Password
                     };
                 case CredentialType.DeviceToken:

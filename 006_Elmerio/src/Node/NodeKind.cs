@@ -29,5 +29,10 @@ public enum NodeKind
     /// <summary>
     /// Elmerio settings which are sent and will be retrieved from the cloud (e.g update interval)
     /// </summary>
-    CloudSettings
+    CloudSettings,
+
+    /// <summary>
+    /// The node reports a reading of the thing (e.g. its uptime) that clients listen to.
+    /// </summary>
+    Listener
 }

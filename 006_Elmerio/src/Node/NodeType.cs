@@ -25,4 +25,9 @@ public enum NodeType
     /// static throughout the lifetime of the node. 
     /// </summary>
     Function,
+
+    /// <summary>
+    /// A plain input such as an on/off switch: the same wire value as BasicValue.
+    /// </summary>
+    Input = BasicValue,
 }

@@ -20,7 +20,7 @@ namespace Elmerio.Serialization
         {
             // The custom formatters come before StandardResolver so they take precedence for their
             // types.
-            _resolver = MessagePack.Resolvers.CompositeResolver.Create(new IMessagePackFormatter[] { new ElmerioValueFormatter(), new ElmerioDateTimeFormatter(), new ElmerioDateTimeNullableFormatter(), new ElmerioDictionaryFormatter() }, new IFormatterResolver[] { StandardResolver.Instance });
+            _resolver = MessagePack.Resolvers.CompositeResolver.Create(new IMessagePackFormatter[] { new ElmerioValueFormatter(), new ElmerioDateTimeFormatter(), new ElmerioDateTimeNullableFormatter() }, new IFormatterResolver[] { StandardResolver.Instance });
             _messagePackSerializerOptions = MessagePackSerializerOptions.Standard.WithResolver(_resolver);
             _messagePackSerializerOptionsWithCompression =
                 MessagePackSerializerOptions.Standard.WithResolver(_resolver).WithCompression(MessagePackCompression.Lz4Block);

@@ -7,7 +7,6 @@ using Elmerio.Client.Thing;
 using Elmerio.Client.ValueUpdates;
 using Elmerio.Helpers;
 using Elmerio.Node;
-using Elmerio.Utils;
 using Elmerio.Value;
 
 namespace Elmerio.Client.Node

@@ -38,7 +38,7 @@ public class ElmerioUser : IClientConnection
     {
         _userConfiguration = userConfiguration;
         _credential = _userConfiguration.Credential;
-        State = ClientConnectionState.NotStarted;
+        State = ClientConnectionState.Stopped;
         // Counted here and decremented only in Shutdown, so instances that are never shut down
         // stay counted.
         NumberOfRunningInstances++;
@@ -128,11 +128,11 @@ public class ElmerioUser : IClientConnection
             Heartbeat.SafeRaiseEvent(this, EventArgs.Empty);
         }
 
-        if (elmerioPacket.PacketType == ElmerioPacketType.UserSessionCreateAck)
+        if (elmerioPacket.PacketType == ElmerioPacketType.ClientSessionCreateAck)
         {
             var userSessionCreateAckPacket = (UserSessionCreateAckPacket)elmerioPacket;
 
-            if (userSessionCreateAckPacket.Type == LoginResponseType.LoggedIn)
+            if (userSessionCreateAckPacket.Type == LoginResponseType.Success)
             {
                 // Later reconnects authenticate with the session token from this ack instead of
                 // the original credential.
@@ -143,9 +143,9 @@ public class ElmerioUser : IClientConnection
                 _userStatistics.ReportUsernameChanged(userSessionCreateAckPacket.Username);
                 Authenticated.SafeRaiseEvent(this, new UserAuthenticatedArgs(userSessionCreateAckPacket.SessionToken));
             }
-            else if (userSessionCreateAckPacket.Type == LoginResponseType.AuthorizationError)
+            else if (userSessionCreateAckPacket.Type == LoginResponseType.InvalidCredentials)
             {
-                AuthenticationFailed.SafeRaiseEvent(this, ElmerioConnectionResultType.AuthorizationError);
+                AuthenticationFailed.SafeRaiseEvent(this, ElmerioConnectionResultType.InvalidCredentials);
             }
         }
 
@@ -154,7 +154,7 @@ public class ElmerioUser : IClientConnection
             _nodeService.ProcessUpdatePacket((UpdateNodesFromThingPacket)elmerioPacket);
         }
 
-        if (elmerioPacket.PacketType == ElmerioPacketType.UpdateNodesFromUserAck)
+        if (elmerioPacket.PacketType == ElmerioPacketType.AckToClient)
         {
             _nodeService.ProcessUpdateAck((UpdateNodesFromUserAck)elmerioPacket);
         }

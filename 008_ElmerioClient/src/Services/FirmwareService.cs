@@ -1,5 +1,4 @@
 using CommonLib.Logging;
-using Elmerio.Api.Connection;
 using Elmerio.Api.Firmware;
 using Elmerio.Client.Firmware;
 using Elmerio.Client.Helpers;
@@ -51,10 +50,10 @@ public class FirmwareService : IFirmwareService
         // Send update begin packet
         var initialResult = await _clientConnectionHandler.SendReceivePacket<UpdateFirmwareDataAckToUserPacket>(
             logger: _logger,
-            packetObject: updateFirmwareBegin,
-            cancellationToken: cancellationToken,
+            toSend: updateFirmwareBegin,
+            token: cancellationToken,
             timeout: TimeSpan.FromSeconds(20),
-            predicate: p => p.CorrelationId == updateFirmwareBegin.CorrelationId);
+            packetMatchFunc: p => p.CorrelationId == updateFirmwareBegin.CorrelationId);
 
         // A null reply means no acknowledgement arrived within the timeout.
         if (initialResult == null)
@@ -64,6 +63,7 @@ public class FirmwareService : IFirmwareService
             return UpdateFirmwareResult.Error(initialResult.ErrorString);
 
         uint byteOffset = 0;
+        ushort packetIndex = 0;
         
         // Each chunk is acknowledged before the next is sent, so at most one chunk is in flight.
         while (byteOffset < firmware.Length)
@@ -91,16 +91,17 @@ public class FirmwareService : IFirmwareService
                 CorrelationId = correlationId,
                 ThingToken = token,
                 FirmwareData = firmwareChunk,
+                PacketIndex = packetIndex++,
                 DataIndex = byteOffset
             };
             
             // Send chunk packet
             UpdateFirmwareDataAckToUserPacket? result = await _clientConnectionHandler.SendReceivePacket<UpdateFirmwareDataAckToUserPacket>(
                 logger: _logger,
-                packetObject: updateFirmware,
-                cancellationToken: cancellationToken,
+                toSend: updateFirmware,
+                token: cancellationToken,
                 timeout: TimeSpan.FromSeconds(35),
-                predicate: p => p.CorrelationId == correlationId);
+                packetMatchFunc: p => p.CorrelationId == correlationId);
 
             if (result == null)
                 return UpdateFirmwareResult.Timeout;
@@ -126,10 +127,10 @@ public class FirmwareService : IFirmwareService
         
         var commitResult = await _clientConnectionHandler.SendReceivePacket<UpdateFirmwareDataAckToUserPacket>(
             logger: _logger,
-            packetObject: commitPacket,
-            cancellationToken: cancellationToken,
+            toSend: commitPacket,
+            token: cancellationToken,
             timeout: TimeSpan.FromSeconds(30),
-            predicate: p => p.CorrelationId == commitPacket.CorrelationId);
+            packetMatchFunc: p => p.CorrelationId == commitPacket.CorrelationId);
 
         if (commitResult == null)
             return UpdateFirmwareResult.Timeout;

@@ -1,15 +1,10 @@
 using CommonLib.Logging;
 using System;
 using System.Collections.Generic;
-using Elmerio.Api.Nodes;
-using Elmerio.Api.Nodes.Backend;
 using Elmerio.Api.NodeUpdates;
-using Elmerio.Api.NodeUpdates.Backend;
 using Elmerio.Client.Node;
 using Elmerio.Connection;
 using Elmerio.Helpers;
-using Elmerio.Pairs;
-using Elmerio.Utils;
 using Elmerio.Value;
 
 namespace Elmerio.Client.Services

@@ -66,14 +66,15 @@ public class NodeService : INodeService
     }
 
     /// <summary>
-    /// Only a LoggedIn ack changes state. Any other response type leaves the node list as it was.
+    /// Only a Success ack changes state. Any other response type leaves the node list as it was.
     /// </summary>
     public void ProcessInitialPacket(UserSessionCreateAckPacket userSessionCreateAck)
     {
         if (_isDisposed) throw new ObjectDisposedException(nameof(NodeService));
-        if (userSessionCreateAck.Type != LoginResponseType.LoggedIn) return;
+        if (userSessionCreateAck.Type != LoginResponseType.Success) return;
 
-        var nodeGroups = userSessionCreateAck.NodeGroups;
+        // A user without things may get an ack without node groups.
+        var nodeGroups = userSessionCreateAck.NodeGroups ?? [];
 
         // The removal set is worked out before the adds, from the list as it stands, so nodes
         // added from this packet are never in it. Example: we hold A and B, the packet brings B

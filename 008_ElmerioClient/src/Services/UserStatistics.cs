@@ -139,7 +139,6 @@ namespace Elmerio.Client.Services
         public void Start(UserConfiguration userConfiguration, MqttClientConnectionHandler clientConnectionHandler)
         {
             _mqttClientConnectionHandler = clientConnectionHandler;
-            _mqttClient = clientConnectionHandler.MqttClient;
             UpdateMqttStatistics();
 
             _startupTime = DateTime.Now;
@@ -162,7 +161,7 @@ namespace Elmerio.Client.Services
         private void ClientConnectionHandlerOnStateChanged(object? sender, ConnectionStateChangedArgs clientConnectionStatus)
         {
             // Any state other than Connected counts as offline, including Connecting and
-            // WaitingToReconnect.
+            // Disconnected.
             UpdateIsConnected(clientConnectionStatus.CurrentState == ClientConnectionState.Connected);
 
             if (clientConnectionStatus.CurrentState == ClientConnectionState.Connecting)
@@ -170,10 +169,10 @@ namespace Elmerio.Client.Services
                 _connectingStart = DateTime.Now;
             }
 
-            // Only reconnects from WaitingToReconnect are timed. The span starts at the last
+            // Only reconnects from Disconnected are timed. The span starts at the last
             // Connecting state.
             if (clientConnectionStatus.CurrentState == ClientConnectionState.Connected &&
-                clientConnectionStatus.PreviousState == ClientConnectionState.WaitingToReconnect)
+                clientConnectionStatus.PreviousState == ClientConnectionState.Disconnected)
             {
                 var connectingTime = DateTime.Now - _connectingStart;
                 LastConnectingTime = connectingTime;
@@ -212,6 +211,8 @@ namespace Elmerio.Client.Services
 
         private void UpdateMqttStatistics()
         {
+            // The handler makes a new MQTT client on each Start, so the counters are read from the current one.
+            _mqttClient = _mqttClientConnectionHandler.MqttClient;
             InTopic = _mqttClientConnectionHandler.ClientInServerOutTopic;
             OutTopic = _mqttClientConnectionHandler.ClientOutServerInTopic;
             ClientId = _mqttClientConnectionHandler.ClientId;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using CommonLib.Logging;
 using Elmerio.Api;
 using Elmerio.Api.NodeUpdates;
-using Elmerio.Api.Publication;
 using Elmerio.Client.Node;
 using Elmerio.Client.Services;
 using Elmerio.Client.Settings;

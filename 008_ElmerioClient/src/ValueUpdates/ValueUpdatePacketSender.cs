@@ -55,7 +55,7 @@ internal class UpdatePacketSender : IDisposable
     /// </summary>
     private void OnConnectionHandlerStateChanged(object? sender, ConnectionStateChangedArgs e)
     {
-        if (e.CurrentState == ClientConnectionState.NotConnected)
+        if (e.CurrentState == ClientConnectionState.Disconnected)
         {
             _status = ValueUpdateStatus.NoUpdateToSend;
             _currentChangeSet = ClientChangeSet.New;

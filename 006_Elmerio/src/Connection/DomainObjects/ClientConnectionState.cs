@@ -14,5 +14,8 @@ public enum ClientConnectionState
     ServiceUnavailable,
     Connecting,
     Authenticating,
-    ShuttingDown
+    ShuttingDown,
+    DisconnectingWithReason,
+    DisconnectedWithReason,
+    ServerLostSession
 }

@@ -54,5 +54,6 @@ public enum ElmerioConnectionResultType
     ConnectTimeout,
     ConnectionRefused,
     ConnectionFailed,
-    ProtocolViolation
+    ProtocolViolation,
+    IncompatibleVersion
 }

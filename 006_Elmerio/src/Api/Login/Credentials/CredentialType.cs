@@ -8,5 +8,6 @@ public enum CredentialType
     UsernamePassword,
     SessionToken,
     ThirdParty,
-    DeviceToken
+    DeviceToken,
+    AnonymousPassword
 }
