@@ -32,8 +32,8 @@ namespace Elmerio.Node
             bool isReadOnly,
             IThing thing)
         {
-            Name = name ?? throw new ArgumentNullException(nameof(name));
-            _value = value ?? throw new ArgumentNullException(nameof(value));
+            Name = name;
+            _value = value;
             Type = type;
             Kind = kind;
             UnitType = unit;
@@ -76,11 +76,6 @@ namespace Elmerio.Node
         protected virtual void SetValueInternal(IElmerioValue value)
         {
             _value = value;
-        }
-
-        public override string ToString()
-        {
-            return $"{NodeId} [{Type}:{Value}]";
         }
     }
 }

@@ -7,7 +7,6 @@ using Elmerio.Node;
 using Elmerio.Value;
 using Elmerio.Value.SimpleTypes;
 using ElmerioServer;
-using Xunit;
 
 namespace RalteRex.Tests.Elmerio;
 

@@ -8,7 +8,6 @@ using Elmerio.Node;
 using Elmerio.Serialization;
 using Elmerio.Value;
 using Elmerio.Value.SimpleTypes;
-using Xunit;
 
 namespace RalteRex.Tests.Elmerio;
 

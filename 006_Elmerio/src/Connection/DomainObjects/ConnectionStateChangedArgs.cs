@@ -14,9 +14,4 @@ public class ConnectionStateChangedArgs : EventArgs
     public ClientConnectionState PreviousState { get; }
 
     public ClientConnectionState CurrentState { get; }
-
-    public override string ToString()
-    {
-        return $"{PreviousState} -> {CurrentState}";
-    }
 }
