@@ -121,6 +121,18 @@ public sealed class RemoteAccessTests : IAsyncLifetime
         Assert.Empty(_service.Devices.All);
     }
 
+    [Fact]
+    public void IdentityIsKeptInAFileOnlyTheUserReads()
+    {
+        var path = Path.Combine(_dir, "remote-identity.json");
+        using var reloaded = RemoteIdentity.LoadOrCreate(path);
+
+        // The same keys after a restart, so paired phones still find and trust this PC.
+        Assert.Equal(_service.Identity.InstallationId, reloaded.InstallationId);
+        Assert.Equal(_service.Identity.NoiseStatic.Public, reloaded.NoiseStatic.Public);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
+    }
+
     private async Task<ScriptedPhone> Phone()
     {
         var phone = await ScriptedPhone.ConnectAsync(_relay.Address, _service.Identity.InstallationId);
