@@ -68,11 +68,11 @@ public abstract class TriggerBaseModel(ICameraInterface cameraInterface) : IAsyn
 
     public bool Result { get; protected set; }
 
-    protected void UpdateResult(bool result)
+    protected void UpdateResult(bool forceActive)
     {
         // Inversion is applied here, so subclasses always pass the raw match; for example, a raw
         // true with InvertOutput set stores false.
-        bool outcome = InvertOutput ? !result : result;
+        bool outcome = InvertOutput ? !forceActive : forceActive;
 
         // ResultChanged fires only on a real transition, not on every evaluation.
         if (Result != outcome)

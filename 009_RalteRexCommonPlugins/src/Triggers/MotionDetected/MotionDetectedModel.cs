@@ -84,7 +84,7 @@ namespace RalteRex.CommonPlugins.Triggers.MotionDetected
             _cameraInterface.SetMotionGrid(Id, _motionGrid);
             // This is a square request. The branch's actual frame size is read from each frame, so
             // the mini-frame math follows whatever arrives.
-            _videoFrameSource = _cameraInterface.RequestVideoBranch(Id, _motionDetectionFrameSize, "motion-detection", sharedBackPressure: true);
+            _videoFrameSource = _cameraInterface.RequestVideoBranch(Id, _motionDetectionFrameSize, "motion-detection", exclusive: false);
             if (_videoFrameSource != null)
             {
                 // Apply the rate limit only after the branch exists. The MaxFps setter reapplies

@@ -3,7 +3,6 @@ using RalteRex.Common.Actions;
 using CommunityToolkit.Mvvm.Input;
 using RalteRex.Common.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RalteRex.Common.Events;
 using RalteRex.Common.Models.ObjectDetection;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -378,7 +377,7 @@ internal partial class ObjectDetectedTriggerViewModel : TriggerViewModelBase
     {
         CategoryOptions = new ObservableCollection<ObjectCategoryOption>(
             ObjectCategories.Resolve(ObjectOptions.Select(o => o.Name))
-                .Select(g => new ObjectCategoryOption(g.Def.Name, g.Present, OnCategoryToggled)));
+                .Select(g => new ObjectCategoryOption(g.Category.Name, g.MembersPresent, OnCategoryToggled)));
         SyncCategoryStates();
     }
 
