@@ -16,7 +16,8 @@ public record YtVideo( string url, string title )
 
 public static class YtHelpers
 {
-	private const string _ytBaseUri = "https://www.youtube.com";
+	/// <summary>Where channel pages are read and watch URLs point; settable so runs can use a local page.</summary>
+	public static string BaseUri { get; set; } = "https://www.youtube.com";
 	/// <summary>
 	/// One client for every request in this class, so connections are reused across calls.
 	/// </summary>
@@ -145,7 +146,7 @@ public static class YtHelpers
 
 	public static async Task<List<YtVideo>> GetYoutubeLiveVidoesFromChannel( string channelId, IResolverLog logger )
 	{
-		var streamsTabUrl = $"{_ytBaseUri}/c/{channelId}/streams";
+		var streamsTabUrl = $"{BaseUri}/c/{channelId}/streams";
 
 		var videos = new List<YtVideo>();
 
@@ -190,7 +191,7 @@ public static class YtHelpers
 								isLive = true;
 						}
 
-						var url = $"{_ytBaseUri}/watch?v={videoId}";
+						var url = $"{BaseUri}/watch?v={videoId}";
 						if( isLive )
 						{
 							videos.Add( new YtVideo( url, title ) );
