@@ -20,7 +20,8 @@ public class ChannelResolverTests
     }
 
     private static string Video(string id, string title, string style) =>
-        $$"""{"richItemRenderer":{"content":{"videoRenderer":{"videoId":"{{id}}","title":{"runs":[{"text":"{{title}}"}]},"thumbnailOverlays":[{"thumbnailOverlayTimeStatusRenderer":{"style":"{{style}}"}}]}}}}""";
+        """{"richItemRenderer":{"content":{"videoRenderer":{"videoId":"ID","title":{"runs":[{"text":"TITLE"}]},"thumbnailOverlays":[{"thumbnailOverlayTimeStatusRenderer":{"style":"STYLE"}}]}}}}"""
+            .Replace("ID", id).Replace("TITLE", title).Replace("STYLE", style);
 
     /// <summary>A channel's streams tab as the page embeds it: one past stream, one live.</summary>
     private static readonly string StreamsPage =

@@ -6,6 +6,7 @@ using RalteRex.CommonPlugins.Actions.ExecuteCommand;
 
 namespace RalteRex.Tests.CommonPlugins;
 
+[Collection(nameof(ProcessWideState))]
 public class ExecuteCommandActionTests
 {
     /// <summary>

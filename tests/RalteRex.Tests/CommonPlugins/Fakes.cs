@@ -107,3 +107,10 @@ internal sealed class ListLog : IResolverLog
     public void Warning(string fmt, params object[] args) => Lines.Add("W " + string.Format(fmt, args));
     public void Error(string fmt, params object[] args) => Lines.Add("E " + string.Format(fmt, args));
 }
+
+/// <summary>
+/// Tests that change process-wide state (the NLog configuration through AppLog.Attach, PATH) run
+/// on their own, after the parallel ones.
+/// </summary>
+[CollectionDefinition(nameof(ProcessWideState), DisableParallelization = true)]
+public sealed class ProcessWideState;

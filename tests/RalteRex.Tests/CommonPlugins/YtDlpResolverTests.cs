@@ -3,6 +3,7 @@ using RalteRex.CommonPlugins.StreamResolvers.YT;
 
 namespace RalteRex.Tests.CommonPlugins;
 
+[Collection(nameof(ProcessWideState))]
 public class YtDlpResolverTests
 {
     /// <summary>Runs with PATH holding the stand-in yt-dlp (stubs/yt-dlp) or with no yt-dlp at all.</summary>
