@@ -1,0 +1,23 @@
+// Replaces gstreamer-sharp's GLib.GException: a GError turned into an exception (the GError is
+// freed).
+using System.Runtime.InteropServices;
+
+namespace GLib;
+
+public class GException : Exception
+{
+    // GError { GQuark domain; gint code; gchar *message; }
+    public GException(IntPtr error)
+        : base(error == IntPtr.Zero ? "" : Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(error, 8)))
+    {
+        if (error == IntPtr.Zero)
+            return;
+        Domain = Marshal.PtrToStringUTF8(GLibNative.g_quark_to_string((uint)Marshal.ReadInt32(error))) ?? "";
+        Code = Marshal.ReadInt32(error, 4);
+        GLibNative.g_error_free(error);
+    }
+
+    public string Domain { get; } = "";
+
+    public int Code { get; }
+}
