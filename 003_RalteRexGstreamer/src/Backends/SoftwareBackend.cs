@@ -10,7 +10,7 @@ namespace RalteRex.Gstreamer.Backends
 	/// CPU-only backend: every element outputs system memory, so ConvertedMemoryFeature is null and
 	/// no download step exists.
 	/// </summary>
-	internal class SoftwareBackend : IGstreamerBackend
+	public class SoftwareBackend : IGstreamerBackend
 	{
 		private int DefaultBitrate = 4000;
 

@@ -109,7 +109,7 @@ public class DvrRecorder : IAsyncDisposable {
                                         muxer_factory = SegmentMuxer,
                                         async_finalize = true
                                     },
-                                    signalHandlers: [
+                                    links: [
                                         new SignalHandlerDefinition("format-location-full",
                                                                     FormatLocationHandler)
                                     ])
@@ -126,8 +126,10 @@ public class DvrRecorder : IAsyncDisposable {
                 // Add the full D3D11 chain for this consumer
                 chain.AddRange(d3d11Elements);
             } else {
-                // Software path: download and convert inline
-                chain.Add(PipelineHelpers.New("d3d11download", "cv-d3d11download"));
+                // Software path: download and convert inline. Frames of a backend that keeps them
+                // in system memory need no download.
+                if (_playback.Backend.ConvertedMemoryFeature != null)
+                    chain.Add(PipelineHelpers.New("d3d11download", "cv-d3d11download"));
                 chain.Add(PipelineHelpers.New("videoconvert", "cv-vc"));
             }
 
@@ -145,7 +147,7 @@ public class DvrRecorder : IAsyncDisposable {
                                         muxer_factory = SegmentMuxer,
                                         async_finalize = true
                                     },
-                                    signalHandlers: [
+                                    links: [
                                         new SignalHandlerDefinition("format-location-full",
                                                                     FormatLocationHandler)
                                     ])

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Gst;
-using Gst.Pbutils;
 using RalteRex.Common;
 using RalteRex.Gstreamer.Backends;
 using RalteRex.Gstreamer.ElementDefinition;
@@ -192,7 +191,7 @@ public class RemuxPlayback : GstPlaybackBase
                 var parse = isHevc ? "h265parse" : "h264parse";
                 var decoder = isHevc ? "avdec_h265" : "avdec_h264";
 
-                var encoder = CreateEncoder("encoder", bitrateMultiplier: 10);
+                var encoder = CreateEncoder("encoder", keyframeInterval: 10);
 
                 Link(
                 [

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Gst;
 using RalteRex.Common;
-using RalteRex.Common.TapoCameras;
 using RalteRex.Gstreamer.Helpers;
 using RalteRex.Gstreamer.Playbacks;
 using NLog;

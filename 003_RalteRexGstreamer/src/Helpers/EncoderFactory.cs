@@ -193,7 +193,7 @@ public class EncoderFactory
             {
                 speed_preset = 0,
                 tune = 4, // zerolatency
-                pass = 6,
+                pass = 0, // cbr (6 is no x264enc pass mode)
                 key_int_max = keyframeInterval,
                 bitrate = bitrateKbps,
             });

@@ -155,9 +155,7 @@ public class GstEvents : IDisposable
                 _eventSource.NotifyBuffering(percent);
                 break;
             case MessageType.Progress:
-                var progressType = default(ProgressType);
-                string? progressCode = null, progressText = null;
-                msg.ParseProgress(ref progressType, ref progressCode, ref progressText);
+                msg.ParseProgress(out var progressType, out var progressCode, out var progressText);
                 break;
             case MessageType.AsyncDone:
                 _eventSource.NotifyAsyncDone();

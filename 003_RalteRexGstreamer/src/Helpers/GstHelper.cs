@@ -25,36 +25,27 @@ public static class GstHelper
         // An explicit path wins; otherwise the newest bundled runtime next to the executable is
         // used.
         _gstreamerPath = gstreamerPath ?? FindBundledRuntime();
+        // Without a bundled runtime (Linux) the system GStreamer is used with its own plugin
+        // directories and registry.
+        var isBundled = _gstreamerPath.Length > 0;
 
         // Earlier GStreamer entries are dropped from PATH so that only this runtime's bin
         // directory supplies the native libraries.
-        EnvHelper.RemovePathsContaining("gstreamer");
-        EnvHelper.InsertPaths([[_gstreamerPath, "bin"]]);
+        if (isBundled)
+        {
+            EnvHelper.RemovePathsContaining("gstreamer");
+            EnvHelper.InsertPaths([[_gstreamerPath, "bin"]]);
+        }
 
         _logger.Info("Initializing Gstreamer (Application.Init)...");
         // Read before the registry path is built because the version is part of the registry file
         // name.
         var gstreamerVersion = GetGstreamerVersion();
-        // Only the first 8 hex characters of the fingerprint go into the registry file name.
-        var runtimeHash = GetDirectoryMd5(_gstreamerPath)[..8];
         // Must run before the stderr capture path is built, which is derived from
         // _gstreamerLogPath.
         InitGstreamerLogging();
-
-        // Our registry file is keyed on the runtime version, so GStreamer's own
-        // startup re-check of the plugin directories is redundant.
-        Environment.SetEnvironmentVariable("GST_REGISTRY_UPDATE", "no");
-        // Keyed on the runtime version and a fingerprint of its files, so different
-        // runtimes never share a registry file.
-        var gstTempPath = EnvHelper.GetTempPath();
-        // The registry file is written into this directory, so it must exist before GStreamer
-        // starts.
-        Directory.CreateDirectory(gstTempPath);
-        Environment.SetEnvironmentVariable("GST_REGISTRY",
-            Path.Combine(gstTempPath, $"gst_registry-{gstreamerVersion}-{runtimeHash}.bin"));
-        // Limits plugin loading to the chosen runtime's plugin directory.
-        Environment.SetEnvironmentVariable("GST_PLUGIN_SYSTEM_PATH",
-            Path.Combine(_gstreamerPath, "lib", "gstreamer-1.0"));
+        if (isBundled)
+            UseBundledRuntimeRegistry(gstreamerVersion);
 
         // Native stderr capture: GStreamer writes debug lines straight to the native
         // stderr, which no .NET stream sees. Installed before Gst.Application.Init.
@@ -94,6 +85,28 @@ public static class GstHelper
         _gstThread.Start();
 
         _logger.Info("Initializing Gstreamer [done]");
+    }
+
+    // The registry and plugin directory of a bundled runtime.
+    private static void UseBundledRuntimeRegistry(string gstreamerVersion)
+    {
+        // Only the first 8 hex characters of the fingerprint go into the registry file name.
+        var runtimeHash = GetDirectoryMd5(_gstreamerPath)[..8];
+
+        // Our registry file is keyed on the runtime version, so GStreamer's own
+        // startup re-check of the plugin directories is redundant.
+        Environment.SetEnvironmentVariable("GST_REGISTRY_UPDATE", "no");
+        // Keyed on the runtime version and a fingerprint of its files, so different
+        // runtimes never share a registry file.
+        var gstTempPath = EnvHelper.GetTempPath();
+        // The registry file is written into this directory, so it must exist before GStreamer
+        // starts.
+        Directory.CreateDirectory(gstTempPath);
+        Environment.SetEnvironmentVariable("GST_REGISTRY",
+            Path.Combine(gstTempPath, $"gst_registry-{gstreamerVersion}-{runtimeHash}.bin"));
+        // Limits plugin loading to the chosen runtime's plugin directory.
+        Environment.SetEnvironmentVariable("GST_PLUGIN_SYSTEM_PATH",
+            Path.Combine(_gstreamerPath, "lib", "gstreamer-1.0"));
     }
 
     // The CRT caps open stdio streams at 512 by default. GStreamer and GLib open
@@ -224,14 +237,16 @@ public static class GstHelper
 
     private static Element UpdateElementParameters(Element element, object? parameters)
     {
-        var dictionary = parameters?.ToDictionary();
+        // A bare Caps stands for the element's "caps" property.
+        var dictionary = parameters is Caps caps ? new Dictionary<string, object> { ["caps"] = caps } : parameters?.ToDictionary();
         if (dictionary is not null)
         {
             foreach (var pair in dictionary)
             {
-                // Lets C# property names like max_size_buffers stand for GStreamer's dashed
-                // property names like max-size-buffers.
-                var name = pair.Key.Replace("_", "-");
+                // Lets C# property names like Max_size_buffers stand for GStreamer's dashed
+                // property names like max-size-buffers; a trailing '_' (async_) escapes a C#
+                // keyword.
+                var name = pair.Key.TrimEnd('_').ToLowerInvariant().Replace("_", "-");
                 try
                 {
                     element[name] = pair.Value;

@@ -162,6 +162,9 @@ public static class GstNativeMethods
     [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern uint gst_debug_remove_log_function_by_data(nint data);
 
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern uint gst_debug_remove_log_function(nint func);
+
     // Caller frees with g_free.
     [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern nint gst_debug_log_get_line(nint category, int level, nint file, nint function,
@@ -207,6 +210,53 @@ public static class GstNativeMethods
 
     [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern void gst_mini_object_unref(nint miniObject);
+
+    // Pad probes and the pieces of pads, buffers and events the encoded video tap reads.
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate Gst.PadProbeReturn PadProbeDelegate(nint pad, nint info, nint userData);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void DestroyNotifyDelegate(nint data);
+
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint gst_object_ref(nint obj);
+
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint gst_mini_object_ref(nint miniObject);
+
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern ulong gst_pad_add_probe(nint pad, Gst.PadProbeType mask, PadProbeDelegate callback,
+        nint userData, DestroyNotifyDelegate destroyData);
+
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void gst_pad_remove_probe(nint pad, ulong id);
+
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint gst_pad_probe_info_get_buffer(nint info);
+
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint gst_pad_probe_info_get_event(nint info);
+
+    // Returns a new reference, or 0 before caps are negotiated.
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint gst_pad_get_current_caps(nint pad);
+
+    // The caps belong to the event.
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void gst_event_parse_caps(nint gstEvent, out nint caps);
+
+    // The structure belongs to the caps.
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint gst_caps_get_structure(nint caps, uint index);
+
+    // Sets one string field; the trailing 0 ends the variadic field list.
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void gst_structure_set(nint structure, [MarshalAs(UnmanagedType.LPUTF8Str)] string field,
+        nint type, [MarshalAs(UnmanagedType.LPUTF8Str)] string value, nint terminator);
+
+    // The memory belongs to the buffer.
+    [DllImport("gstreamer-1.0-0.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint gst_buffer_peek_memory(nint buffer, uint idx);
 
     // Copies out a native UTF-8 string and frees it with g_free.
     public static string? TakeUtf8String(nint str)

@@ -1,12 +1,8 @@
 using Gst;
-using Gst.Audio;
-using Gst.BadAudio;
-using Gst.Video;
 using RalteRex.Gstreamer.Backends;
 using RalteRex.Gstreamer.ElementDefinition;
 using RalteRex.Gstreamer.Helpers;
 using RalteRex.Gstreamer.Parameters;
-using RalteRex.Gstreamer.Playbacks.Sink;
 using RalteRex.Gstreamer.Stats;
 
 namespace RalteRex.Gstreamer.Playbacks;
@@ -37,7 +33,7 @@ public class GstM3uPlayback : GstPlaybackBase
         _cameraParameters = cameraParameters;
         // Any path that starts with "rtsp" selects RTSP. Every other path, including an empty one,
         // is treated as HTTP.
-        _playbackType = cameraParameters.Path.StartsWith("rtsp") ? PlaybackType.Rtsp : PlaybackType.Http;
+        _playbackType = cameraParameters.Path.StartsWith("rtsp") ? PlaybackType.Rtsp : PlaybackType.M3U;
     }
 
     public override PlaybackType PlaybackType => _playbackType;
@@ -65,8 +61,24 @@ public class GstM3uPlayback : GstPlaybackBase
                 new { uri = path, connection_speed = AssumedConnectionSpeedKbps },
                 [new SignalHandlerDefinition("source-setup", SourceSetupHandler)]);
         }
-        Link(uriDecodeBin);
+        Link([uriDecodeBin]);
         await StartInternal();
+    }
+
+    /// <summary>
+    /// uridecodebin's "source-setup": the source element made for the uri. An rtspsrc takes the
+    /// camera's RTSP transport and latency, as GstRtspPlayback sets them.
+    /// </summary>
+    private void SourceSetupHandler(object o, GLib.SignalArgs args)
+    {
+        var source = (Element)args.Args[0]!;
+        _eventSource.Debug("Source '{0}' ({1}) set up for {2}", source.Name, source.Factory?.Name ?? "?", _cameraParameters.Path);
+        if (source.Factory?.Name == "rtspsrc" && _cameraParameters.ProtocolConfig is CamaraRtspParameters rtspParameters)
+        {
+            var settings = rtspParameters.Settings;
+            source["protocols"] = settings.Protocol;
+            source["latency"] = settings.LatencyMs;
+        }
     }
 
     protected override void OnDeepElementAdded(Element o, DeepElementAddedArgs args)
@@ -292,14 +304,14 @@ public class GstM3uPlayback : GstPlaybackBase
         {
             // allow_not_linked lets the tee drop data while it has no branches, so the stream is
             // not stopped by not-linked errors.
-            LinkFromPad(args.NewPad, PipelineHelpers.New("tee", "video-tee", new { allow_not_linked = true }));
+            LinkFromPad(args.NewPad, [PipelineHelpers.New("tee", "video-tee", new { allow_not_linked = true })]);
         }
 
         // Audio defaults to enabled when the protocol config is not of the RTSP parameter type.
         var audioEnabled = (_cameraParameters.ProtocolConfig as CamaraRtspParameters)?.AudioEnabled ?? true;
         if (isAudio && audioEnabled)
         {
-            Link(
+            Link([
                 PipelineHelpers.Get(uriDecodeBin),
                 PipelineHelpers.GstQueue2("q_audio"),
                 PipelineHelpers.New("audioconvert"),
@@ -307,7 +319,7 @@ public class GstM3uPlayback : GstPlaybackBase
                 PipelineHelpers.GstQueue2("q_audio_resample"),
                 PipelineHelpers.New("tee", "audio-tee"),
                 CreateAudioSink("audio-sink")
-            );
+            ]);
             UpdateCapabilities(c => c.IsAudioAvailable = true);
         }
     }

@@ -6,7 +6,6 @@ using RalteRex.Gstreamer.Backends;
 using RalteRex.Gstreamer.Helpers;
 using RalteRex.Gstreamer.Stats;
 using Gst;
-using Gst.Video;
 using State = Gst.State;
 using Task = System.Threading.Tasks.Task;
 
@@ -46,7 +45,7 @@ public abstract class GstPlaybackBase : IAsyncDisposable
         _pipeline = new Pipeline(pipelineName);
         // The pipeline is given a system clock when it is built, before any element is added to
         // it.
-        _pipeline.SetClock(new Gst.SystemClock(IntPtr.Zero));
+        _pipeline.SetClock(Gst.SystemClock.Obtain());
         _backend = backend;
         _eventSource = eventSource;
         _videoViewProvider = videoViewProvider;
@@ -121,6 +120,8 @@ public abstract class GstPlaybackBase : IAsyncDisposable
     };
 
     public PlaybackStats Stats { get; }
+
+    internal IGstreamerBackend Backend => _backend;
 
     /// <summary>Per-frame age through the app's own queue, when the playback runs one. Pass-throughs leave it null.</summary>
     internal FrameDelayTracker? FrameDelay { get; private protected set; }
@@ -479,7 +480,11 @@ public abstract class GstPlaybackBase : IAsyncDisposable
     {
         // Volume runs from 0 to 100 and maps to the sink's 0.0–1.0 range. For example, 75 becomes
         // 0.75.
-        return PipelineHelpers.New("wasapi2sink", name, new { volume = Volume / 100.0, low_latency = true, provide_clock = true }, null);
+        // Elsewhere (Linux) the desktop's default output is used, or a null sink where there is no
+        // sound device; it has no volume of its own.
+        return OperatingSystem.IsWindows()
+            ? PipelineHelpers.New("wasapi2sink", name, new { volume = Volume / 100.0, low_latency = true, provide_clock = true }, null)
+            : PipelineHelpers.New("autoaudiosink", name);
     }
 
     private bool IsPipelineUnusable => IsDisposed || _pipeline.Handle == IntPtr.Zero;

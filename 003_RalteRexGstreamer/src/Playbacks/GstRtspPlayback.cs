@@ -355,10 +355,10 @@ public class GstRtspPlayback : GstPlaybackBase
                             "encoded-video-tee"),
                         PipelineHelpers.GstQueue2(
                             "q_before_decoder",
-                            maxBytes: 0,
-                            maxTime: _settings.PreDecoderQueue,
-                            maxBuffers: 0,
-                            leaky: false),
+                            maxSizeBytes: 0,
+                            maxSizeTime: _settings.PreDecoderQueue,
+                            maxSizeBuffers: 0,
+                            useBuffering: false),
                         _backend.CreateDecoder(encoding, _settings.LowLatencyDecoder),
                         PipelineHelpers.New(
                             "tee",
@@ -390,7 +390,7 @@ public class GstRtspPlayback : GstPlaybackBase
             {
                 LinkFromPad(args.NewPad,
                     [
-                        PipelineHelpers.GstQueue2("q_audio_before_decodebin", maxTime: TimeSpan.FromSeconds(1)),
+                        PipelineHelpers.GstQueue2("q_audio_before_decodebin", maxSizeTime: TimeSpan.FromSeconds(1)),
                         PipelineHelpers.New("decodebin", "audio_decodebin")
                     ]);
             }
@@ -403,7 +403,7 @@ public class GstRtspPlayback : GstPlaybackBase
                 // waiting on the clock.
                 LinkFromPad(args.NewPad,
                     [
-                        PipelineHelpers.GstQueue2("q_audio_discard", maxTime: TimeSpan.FromSeconds(1)),
+                        PipelineHelpers.GstQueue2("q_audio_discard", maxSizeTime: TimeSpan.FromSeconds(1)),
                         PipelineHelpers.New(
                             "fakesink",
                             "audio-discard-sink",

@@ -233,7 +233,7 @@ namespace RalteRex.Gstreamer.Playbacks
             // The decodebin path has no tee until a video pad appears; this builds the same
             // "video-tee" the fixed chains add up front, and non-video or capless pads are
             // ignored.
-            LinkFromPad(args.NewPad, PipelineHelpers.New("tee", "video-tee", new AllowNotLinkedProperty<bool>(true)));
+            LinkFromPad(args.NewPad, [PipelineHelpers.New("tee", "video-tee", new AllowNotLinkedProperty<bool>(true))]);
         }
 
         protected override void OnDisposing()

@@ -42,7 +42,7 @@ internal sealed class GstVideoBranch : IVideoBranch, IAsyncDisposable
     private bool _tsRearmSuppressionLogged;
 
     // Re-aligning only applies to live playbacks; unspecified and USB playbacks are left as they are.
-    private bool ReconnectTsAlignEnabled => _playback.PlaybackType != PlaybackType.Unspecified
+    private bool ReconnectTsAlignEnabled => _playback.PlaybackType != PlaybackType.Unknown
                                             && _playback.PlaybackType != PlaybackType.Usb;
 
     // Floor applied to the measured offset where bursts are expected.
@@ -354,8 +354,9 @@ internal sealed class GstVideoBranch : IVideoBranch, IAsyncDisposable
             ];
         }
 
-        // Non-D3D11 sinks need the frames downloaded to system memory.
-        if (_memory != "memory:D3D11Memory")
+        // Non-D3D11 sinks need the frames downloaded to system memory; a backend whose convert
+        // output is already in system memory has no download step.
+        if (_memory != "memory:D3D11Memory" && _backend.ConvertedMemoryFeature != null)
         {
             videoList =
             [

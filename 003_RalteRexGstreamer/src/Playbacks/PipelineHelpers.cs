@@ -64,7 +64,7 @@ internal class PipelineHelpers
     /// Non-leaky queue holding up to 40 buffers or one second.
     /// </summary>
     public static ElementDefinitionBase GstRecordingQueue(string? name = null) =>
-        GstQueue(maxSizeBuffers: 40, maxSizeTime: TimeSpan.FromSeconds(1), leaky: QueueLeaky.None, maxSizeBytes: 0, name: name);
+        GstQueue(maxSizeBuffers: 40, maxSizeTime: TimeSpan.FromSeconds(1), leaky: QueueLeaky.No, maxSizeBytes: 0, name: name);
 
     /// <summary>
     /// Factory for 'queue2' element

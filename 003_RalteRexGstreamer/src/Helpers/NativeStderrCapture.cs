@@ -8,7 +8,11 @@ using NLog;
 
 namespace RalteRex.Gstreamer.Helpers;
 
-internal static class GstFileLogger
+/// <summary>
+/// Captures GStreamer's debug output, which it would write straight to the native stderr, into a
+/// log file (lines naming a .m3u8 playlist also go to the "GstM3u" logger).
+/// </summary>
+internal static class NativeStderrCapture
 {
     private static readonly ILogger _logger = LogManager.GetCurrentClassLogger();
 
@@ -24,6 +28,7 @@ internal static class GstFileLogger
         // Large buffer: writer lag during a burst is absorbed, and entries that do not
         // fit are dropped so memory stays bounded.
         _queue = new BlockingCollection<string>(boundedCapacity: 200_000);
+        Directory.CreateDirectory(Path.GetDirectoryName(logFilePath)!);
 
         var writer = new StreamWriter(logFilePath, append: false, Encoding.UTF8)
         {
@@ -41,6 +46,17 @@ internal static class GstFileLogger
         // to it.
         GstNativeMethods.gst_debug_add_log_function(_logFunction, 1, IntPtr.Zero);
         _logger.Info("Custom Gstreamer log handler installed -> {0}", logFilePath);
+    }
+
+    /// <summary>
+    /// Removes GStreamer's default debug output to stderr, which gst_init registers after Install
+    /// ran, so the capture is the only sink.
+    /// </summary>
+    public static void DropGstDebugOutput()
+    {
+        if (NativeLibrary.TryLoad("gstreamer-1.0-0.dll", typeof(NativeStderrCapture).Assembly, null, out var gstreamer) &&
+            NativeLibrary.TryGetExport(gstreamer, "gst_debug_log_default", out var defaultLogFunction))
+            GstNativeMethods.gst_debug_remove_log_function(defaultLogFunction);
     }
 
     // Runs on Gstreamer's internal threads - must never throw back into native code.
