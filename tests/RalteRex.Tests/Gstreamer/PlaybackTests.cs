@@ -7,6 +7,7 @@ using static RalteRex.Tests.Gstreamer.GstTestHost;
 
 namespace RalteRex.Tests.Gstreamer;
 
+[Collection("Gstreamer")]
 public class PlaybackTests
 {
     public PlaybackTests() => EnsureStarted();
@@ -18,34 +19,98 @@ public class PlaybackTests
         var events = new GstStreamEventSource();
         await using var playback = new GstRtspPlayback(new SoftwareBackend(), Camera($"rtsp://127.0.0.1:{camera.Port}/h264"), events, NoViews);
 
+        await using var branch = await StartBranch(playback, events, new Size(160, 120));
         using var frameData = new ExtractedFrameData();
-        var frame = await FirstFrame(playback, events, new Size(160, 120), f => f.ExtractFrame(frameData));
 
-        Assert.Equal(new Size(160, 120), frame);
+        Assert.Equal(new Size(160, 120), await NextFrame(branch, f => f.ExtractFrame(frameData)));
         Assert.Equal(160 * 120 * 4, frameData.DataSize);
     }
 
-    /// <summary>
-    /// Starts the playback, asks its video tee for a branch and returns the size of the first
-    /// frame the branch delivers (inspect sees it first, on the streaming thread).
-    /// </summary>
-    internal static async Task<Size> FirstFrame(GstPlaybackBase playback, GstStreamEventSource events, Size size,
-        Action<IVideoFrame>? inspect = null)
+    [Fact]
+    public async Task Hls_playback_plays_a_playlist_served_over_http()
+    {
+        var folder = NewFolder("hls");
+        await RunGstLaunch("videotestsrc num-buffers=75 ! video/x-raw,width=320,height=240,framerate=25/1 ! x264enc key-int-max=25 ! " +
+                           $"h264parse ! mpegtsmux ! hlssink target-duration=1 max-files=0 playlist-length=0 location={folder}/seg%05d.ts playlist-location={folder}/playlist.m3u8");
+        using var server = await StandIn.HttpServer(folder);
+        var events = new GstStreamEventSource();
+        await using var playback = new GstM3uPlayback(new SoftwareBackend(), Camera($"http://127.0.0.1:{server.Port}/playlist.m3u8"), events, NoViews);
+
+        await using var branch = await StartBranch(playback, events, Size.Empty);
+
+        Assert.Equal(new Size(320, 240), await NextFrame(branch));
+        Assert.Equal("H264", playback.Stats.StreamInfo.Codec);
+    }
+
+    [Fact]
+    public async Task A_camera_that_cannot_be_reached_raises_the_error_event()
+    {
+        var events = new GstStreamEventSource();
+        var error = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        events.OnError += (_, e) => error.TrySetResult(e.Message);
+        await using var playback = new GstRtspPlayback(new SoftwareBackend(), Camera($"rtsp://127.0.0.1:{FreePort()}/none"), events, NoViews);
+
+        var start = playback.Start();
+
+        Assert.StartsWith("rtspsrc:", await error.Task.WaitAsync(Patience));
+        await start.WaitAsync(Patience);
+    }
+
+    [Fact]
+    public async Task Stream_statistics_report_codec_frame_rate_and_health()
+    {
+        using var camera = await StandIn.RtspCamera();
+        var events = new GstStreamEventSource();
+        await using var playback = new GstRtspPlayback(new SoftwareBackend(), Camera($"rtsp://127.0.0.1:{camera.Port}/h265"), events, NoViews);
+        var frames = 0;
+        events.OnFrameReceived += (_, _) => Interlocked.Increment(ref frames);
+
+        await using var branch = await StartBranch(playback, events, Size.Empty);
+        await Until(() => Volatile.Read(ref frames) >= 60 && playback.Stats.MeasuredFps is > 0);
+
+        var info = playback.Stats.StreamInfo;
+        Assert.Equal(("H265", "avdec_h265", "TCP", 25.0), (info.Codec, info.Decoder, info.Transport, info.NominalFps));
+        Assert.InRange(playback.Stats.MeasuredFps!.Value, 10, 40);
+        Assert.True(playback.QueryStreamHealth()?.Received > 0);
+    }
+
+    internal static async Task RunGstLaunch(string pipeline)
+    {
+        using var process = System.Diagnostics.Process.Start("gst-launch-1.0", "-q " + pipeline);
+        await process.WaitForExitAsync().WaitAsync(Patience);
+        Assert.Equal(0, process.ExitCode);
+    }
+
+    /// <summary>Starts the playback and asks its video tee for an RGBA branch of the given size.</summary>
+    internal static async Task<IVideoBranch> StartBranch(GstPlaybackBase playback, GstStreamEventSource events, Size size)
     {
         var teeCreated = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         events.OnVideoTeeCreated += (_, _) => teeCreated.TrySetResult();
         await playback.Start();
         await teeCreated.Task.WaitAsync(Patience);
+        return playback.RequestVideoBranch(size, "RGBA", false)!;
+    }
 
-        await using var branch = playback.RequestVideoBranch(size, "RGBA", false)!;
+    /// <summary>The size of the next frame the branch delivers (inspect sees the frame first).</summary>
+    internal static async Task<Size> NextFrame(IVideoBranch branch, Action<IVideoFrame>? inspect = null)
+    {
         var frame = new TaskCompletionSource<Size>(TaskCreationOptions.RunContinuationsAsynchronously);
-        branch.FrameReceived += (_, e) =>
+        void OnFrame(object? sender, GstNewSampleArgs e)
         {
             if (frame.Task.IsCompleted)
                 return;
             inspect?.Invoke(e.Sample);
             frame.TrySetResult(e.Sample.Size);
-        };
-        return await frame.Task.WaitAsync(Patience);
+        }
+
+        branch.FrameReceived += OnFrame;
+        try
+        {
+            return await frame.Task.WaitAsync(Patience);
+        }
+        finally
+        {
+            branch.FrameReceived -= OnFrame;
+        }
     }
 }
