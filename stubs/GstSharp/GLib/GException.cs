@@ -10,14 +10,7 @@ public class GException : Exception
     public GException(IntPtr error)
         : base(error == IntPtr.Zero ? "" : Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(error, 8)))
     {
-        if (error == IntPtr.Zero)
-            return;
-        Domain = Marshal.PtrToStringUTF8(GLibNative.g_quark_to_string((uint)Marshal.ReadInt32(error))) ?? "";
-        Code = Marshal.ReadInt32(error, 4);
-        GLibNative.g_error_free(error);
+        if (error != IntPtr.Zero)
+            GLibNative.g_error_free(error);
     }
-
-    public string Domain { get; } = "";
-
-    public int Code { get; }
 }

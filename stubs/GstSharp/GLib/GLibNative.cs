@@ -29,7 +29,6 @@ internal static class GLibNative
     [DllImport(GLibLib)] internal static extern void g_list_free(IntPtr list);
     [DllImport(GLibLib)] internal static extern IntPtr g_main_loop_new(IntPtr context, bool isRunning);
     [DllImport(GLibLib)] internal static extern void g_main_loop_run(IntPtr loop);
-    [DllImport(GLibLib)] internal static extern IntPtr g_quark_to_string(uint quark);
     [DllImport(GLibLib)]
     internal static extern void g_log([MarshalAs(UnmanagedType.LPUTF8Str)] string domain, int level,
         [MarshalAs(UnmanagedType.LPUTF8Str)] string format, [MarshalAs(UnmanagedType.LPUTF8Str)] string arg);

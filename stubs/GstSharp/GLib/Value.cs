@@ -13,8 +13,6 @@ public readonly struct Value
 
     public static explicit operator Opaque?(Value value) => (Opaque?)value.Val;
 
-    public override string ToString() => Val?.ToString() ?? "";
-
     // Reads a GValue into a managed value. Boxed GStreamer values get a wrapper holding its own
     // reference (or copy), so the result outlives the GValue.
     internal static object? ToManaged(IntPtr gvalue)

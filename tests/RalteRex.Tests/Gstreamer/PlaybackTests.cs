@@ -74,6 +74,64 @@ public class PlaybackTests
         Assert.True(playback.QueryStreamHealth()?.Received > 0);
     }
 
+    [Fact]
+    public async Task Encoded_video_tap_hands_caps_the_recent_gop_and_buffers_to_a_subscriber()
+    {
+        using var camera = await StandIn.RtspCamera();
+        var events = new GstStreamEventSource();
+        var tap = new EncodedVideoTap();
+        await using var playback = new GstRtspPlayback(new SoftwareBackend(), Camera($"rtsp://127.0.0.1:{camera.Port}/h264"), events, NoViews)
+        {
+            EncodedVideoTap = tap
+        };
+        EncodedVideoTap.KeepRecentGop = true;
+        try
+        {
+            await using var branch = await StartBranch(playback, events, Size.Empty);
+            await NextFrame(branch);
+            await NextFrame(branch);
+
+            var subscriber = new TapSubscriber();
+            using (tap.Subscribe(subscriber))
+                await Until(() => subscriber.Buffers > 0);
+
+            Assert.True(tap.IsAttached);
+            Assert.True(subscriber.Caps != IntPtr.Zero && subscriber.RecentGop > 0);
+        }
+        finally
+        {
+            EncodedVideoTap.KeepRecentGop = false;
+        }
+    }
+
+    [Fact]
+    public async Task Sound_file_playback_plays_to_the_end_and_reports_it()
+    {
+        var sound = Path.Combine(NewFolder("sound"), "alert.wav");
+        await RunGstLaunch($"audiotestsrc num-buffers=10 ! wavenc ! filesink location={sound}");
+        var events = new GstStreamEventSource();
+        await using var playback = new SoundFilePlayback(sound, events) { Volume = 50 };
+        var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        playback.Finished += (_, _) => finished.TrySetResult();
+
+        await playback.Start();
+
+        await finished.Task.WaitAsync(Patience);
+    }
+
+    private sealed class TapSubscriber : IEncodedVideoSubscriber
+    {
+        public IntPtr Caps;
+        public int RecentGop;
+        public int Buffers;
+
+        public void OnCaps(IntPtr caps) => Caps = caps;
+
+        public void OnRecentGop(IReadOnlyList<IntPtr> buffers) => RecentGop = buffers.Count;
+
+        public void OnBuffer(IntPtr buffer) => Interlocked.Increment(ref Buffers);
+    }
+
     internal static async Task RunGstLaunch(string pipeline)
     {
         using var process = System.Diagnostics.Process.Start("gst-launch-1.0", "-q " + pipeline);
