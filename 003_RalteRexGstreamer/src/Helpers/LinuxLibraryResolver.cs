@@ -41,8 +41,14 @@ internal static class LinuxLibraryResolver
     }
 
     private static IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? searchPath) =>
-        name.EndsWith(WindowsSuffix, StringComparison.OrdinalIgnoreCase) && !name.StartsWith("gstd3d11", StringComparison.OrdinalIgnoreCase) &&
-        NativeLibrary.TryLoad($"lib{name[..^WindowsSuffix.Length]}.so.0", out var handle)
+        NativeName(name) is var nativeName && nativeName != name && NativeLibrary.TryLoad(nativeName, out var handle)
             ? handle
             : IntPtr.Zero;
+
+    /// <summary>The file name of a library the code names by its Windows DLL name, on this host.</summary>
+    internal static string NativeName(string name) =>
+        !OperatingSystem.IsWindows() && name.EndsWith(WindowsSuffix, StringComparison.OrdinalIgnoreCase) &&
+        !name.StartsWith("gstd3d11", StringComparison.OrdinalIgnoreCase)
+            ? $"lib{name[..^WindowsSuffix.Length]}.so.0"
+            : name;
 }

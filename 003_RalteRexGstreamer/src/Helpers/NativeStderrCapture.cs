@@ -54,7 +54,7 @@ internal static class NativeStderrCapture
     /// </summary>
     public static void DropGstDebugOutput()
     {
-        if (NativeLibrary.TryLoad("gstreamer-1.0-0.dll", typeof(NativeStderrCapture).Assembly, null, out var gstreamer) &&
+        if (NativeLibrary.TryLoad(LinuxLibraryResolver.NativeName("gstreamer-1.0-0.dll"), out var gstreamer) &&
             NativeLibrary.TryGetExport(gstreamer, "gst_debug_log_default", out var defaultLogFunction))
             GstNativeMethods.gst_debug_remove_log_function(defaultLogFunction);
     }

@@ -1,7 +1,9 @@
 using System.Drawing;
 using RalteRex.Common.Models;
 using RalteRex.Gstreamer.Backends;
+using RalteRex.Gstreamer.Devices;
 using RalteRex.Gstreamer.Helpers;
+using RalteRex.Gstreamer.Parameters;
 using RalteRex.Gstreamer.Playbacks;
 using static RalteRex.Tests.Gstreamer.GstTestHost;
 
@@ -54,6 +56,20 @@ public class PlaybackTests
 
         Assert.StartsWith("rtspsrc:", await error.Task.WaitAsync(Patience));
         await start.WaitAsync(Patience);
+    }
+
+    [Fact]
+    public async Task A_usb_camera_that_is_not_connected_raises_the_error_event()
+    {
+        var events = new GstStreamEventSource();
+        var error = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        events.OnError += (_, e) => error.TrySetResult(e.UserMessage);
+        var camera = new CameraParameters { Name = "usb", Path = UsbDeviceUri.Create("/dev/video-none"), ProtocolConfig = new CameraUsbParameters() };
+        await using var playback = new GstUsbPlayback(new SoftwareBackend(), camera, new UsbCameraDeviceService(), events, NoViews);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(playback.Start);
+
+        Assert.Equal("Camera not connected", await error.Task.WaitAsync(Patience));
     }
 
     [Fact]
