@@ -3,6 +3,7 @@ using MeetingPoint;
 using RalteRex.Remote;
 using RalteRex.Remote.Crypto;
 using RalteRex.Remote.Sessions;
+using RalteRex.Tests.Gstreamer;
 
 namespace RalteRex.Tests.Remote;
 
@@ -19,6 +20,7 @@ public sealed class RemoteAccessTests : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
+        GstTestHost.EnsureStarted();
         _relay = await MeetingPointRelay.StartAsync();
         _service = new RemoteAccessService(
             new RemoteAccessOptions { ConfigDirectory = _dir, MeetingPoint = _relay.Address, StunServers = [] },

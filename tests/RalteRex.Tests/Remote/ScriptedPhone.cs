@@ -38,10 +38,6 @@ internal sealed class ScriptedPhone : WebRtcNative.ISignalTarget, IAsyncDisposab
     public TaskCompletionSource RpcOpen { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public TaskCompletionSource RtpArrived { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    [DllImport("libgstreamer-1.0.so.0")] private static extern void gst_init(nint argc, nint argv);
-
-    static ScriptedPhone() => gst_init(0, 0);
-
     public static async Task<ScriptedPhone> ConnectAsync(Uri meetingPoint, string installationId)
     {
         var phone = new ScriptedPhone();
