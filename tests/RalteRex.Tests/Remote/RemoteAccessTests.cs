@@ -3,14 +3,18 @@ using MeetingPoint;
 using RalteRex.Remote;
 using RalteRex.Remote.Crypto;
 using RalteRex.Remote.Sessions;
+using RalteRex.Tests.CommonPlugins;
 using RalteRex.Tests.Gstreamer;
 
 namespace RalteRex.Tests.Remote;
 
 /// <summary>
 /// Remote access end to end on 127.0.0.1: the service behind the meeting point stand-in, a
-/// scripted phone pairing, connecting over WebRTC and calling the RPC methods.
+/// scripted phone pairing, connecting over WebRTC and calling the RPC methods. Turning remote
+/// access on and off sets EncodedVideoTap.KeepRecentGop for the whole process, so these run on
+/// their own.
 /// </summary>
+[Collection(nameof(ProcessWideState))]
 public sealed class RemoteAccessTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("remote-").FullName;
