@@ -318,6 +318,7 @@ public class GstM3uPlayback : GstPlaybackBase
                 PipelineHelpers.New("audioresample"),
                 PipelineHelpers.GstQueue2("q_audio_resample"),
                 PipelineHelpers.New("tee", "audio-tee"),
+                PipelineHelpers.GstQueue2("q_audio_after_tee"),
                 CreateAudioSink("audio-sink")
             ]);
             UpdateCapabilities(c => c.IsAudioAvailable = true);

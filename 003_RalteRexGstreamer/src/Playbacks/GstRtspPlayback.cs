@@ -424,6 +424,9 @@ public class GstRtspPlayback : GstPlaybackBase
             PipelineHelpers.New("audioconvert"),
             PipelineHelpers.New("audioresample"),
             PipelineHelpers.New("tee", "audio-tee"),
+            // A queue decouples the sink from the tee, so a recorder added to the tee later is not
+            // held up while this sink prerolls.
+            PipelineHelpers.GstQueue2("q_audio_after_tee"),
             PipelineHelpers.New(
                 "volume",
                 "audio-volume",

@@ -62,9 +62,8 @@ public class DvrTests
     private static async Task<(GstRtspPlayback, IAsyncDisposable)> StartCamera(StandIn camera)
     {
         var events = new GstStreamEventSource();
-        // Video only: with audio, a recorder added while the audio sink still prerolls can stall
-        // the pipeline (the audio tee feeds that sink without a queue).
-        var playback = new GstRtspPlayback(new SoftwareBackend(), Camera($"rtsp://127.0.0.1:{camera.Port}/h265"), events, NoViews);
+        // H.264 with AAC audio: the recorder also taps the audio tee.
+        var playback = new GstRtspPlayback(new SoftwareBackend(), Camera($"rtsp://127.0.0.1:{camera.Port}/h264"), events, NoViews);
         var branch = await StartBranch(playback, events, Size.Empty);
         await NextFrame(branch);
         return (playback, branch);
