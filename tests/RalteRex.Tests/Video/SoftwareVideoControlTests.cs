@@ -12,17 +12,17 @@ using RalteRex.Gstreamer.Helpers;
 using RalteRex.Gstreamer.Parameters;
 using RalteRex.Gstreamer.Playbacks;
 using RalteRex.Video.Software;
+using static RalteRex.Tests.Gstreamer.GstTestHost;
 
 namespace RalteRex.Tests.Video;
 
+[Collection("Gstreamer")]
 public class SoftwareVideoControlTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
-
     [AvaloniaFact]
     public async Task Draws_the_rgba_frames_of_a_camera_branch_through_skia()
     {
-        GstHelper.InitializeGstreamer();
+        EnsureStarted();
         var events = new GstStreamEventSource();
         var teeCreated = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         events.OnVideoTeeCreated += (_, _) => teeCreated.TrySetResult();
@@ -31,17 +31,17 @@ public class SoftwareVideoControlTests
         var parameters = new CameraParameters { Name = "red", Path = "testbin://video,pattern=red,is-live=true" };
         await using var playback = new GstM3uPlayback(new SoftwareBackend(), parameters, events, provider);
         await playback.Start();
-        await teeCreated.Task.WaitAsync(Timeout);
+        await teeCreated.Task.WaitAsync(Patience);
 
         var view = (SoftwareVideoControl)provider.CreateVideoView(new PlaybackCamera(playback), new ShownSource());
         var frameStored = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         view.FrameRendered += (_, _) => frameStored.TrySetResult();
         var window = new Window { Width = 80, Height = 60, Content = view };
         window.Show();
-        await frameStored.Task.WaitAsync(Timeout);
+        await frameStored.Task.WaitAsync(Patience);
 
         // The 30 Hz invalidator repaints the tile; each capture renders whatever it has invalidated.
-        var deadline = DateTime.UtcNow + Timeout;
+        var deadline = DateTime.UtcNow + Patience;
         (byte R, byte G, byte B) pixel;
         do
         {
