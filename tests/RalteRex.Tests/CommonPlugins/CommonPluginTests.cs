@@ -2,19 +2,12 @@ using RalteRex.Common.Plugin;
 using RalteRex.Common.Services;
 using RalteRex.CommonPlugins;
 using RalteRex.CommonPlugins.Actions.PlaySound;
+using RalteRex.Gui.Services;
 
 namespace RalteRex.Tests.CommonPlugins;
 
 public class CommonPluginTests
 {
-    private sealed class ShippedSounds(string[] sounds) : IAudioAlertService
-    {
-        public string[] Sounds => sounds;
-        public void Initialize() { }
-        public Task<IAudioAlertSound> PlaySound(string sound, int volume, bool loop) => throw new NotSupportedException();
-        public void Dispose() { }
-    }
-
     private sealed class Registry : IPluginServiceRegistry
     {
         public List<string> Added { get; } = [];
@@ -25,10 +18,10 @@ public class CommonPluginTests
     [Fact]
     public async Task Load_offers_every_trigger_action_resolver_and_settings_section_with_working_defaults()
     {
-        // Where 004's AudioAlertService lists the alert sounds from: <app folder>/Assets/Sounds/*.mp3.
-        var sounds = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Assets", "Sounds"), "*.mp3")
-            .Select(Path.GetFileNameWithoutExtension).ToArray();
-        var result = await new CommonPlugin(new ShippedSounds(sounds!), null!, new DetectionModelProvider()).Load();
+        // 004's AudioAlertService lists the alert sounds shipped in <app folder>/Assets/Sounds.
+        using var sounds = new AudioAlertService();
+        sounds.Initialize();
+        var result = await new CommonPlugin(sounds, null!, new DetectionModelProvider()).Load();
 
         Assert.Equal(["object-detected", "schedule", "motion-detected"], result.TriggerDefinitions.Select(d => d.Key));
         Assert.Equal(["execute-command", "elmerio-switch", "play-sound", "record-video"], result.ActionDefinitions.Select(d => d.Key));
