@@ -330,11 +330,14 @@ public abstract class GstPlaybackBase : IAsyncDisposable
         }
 
         var createdElements = created.Select(e => e.Element).ToArray();
-        // New elements are added in one call and then brought to the parent's state, so elements
-        // joining a running pipeline start flowing.
+        // New elements are added in one call and then brought to the state the parent is going
+        // to, so elements joining a running pipeline start flowing. That is its target, not its
+        // current state: while a live pipeline regains PLAYING after another sink joined, it is
+        // PAUSED, and a sink left there blocks its tee, so a DVR sink needing a whole GOP to
+        // preroll never gets it and the pipeline never regains PLAYING.
         bin.Add(createdElements);
         foreach (var element in createdElements)
-            element.SyncStateWithParent();
+            element.SetState(bin.TargetState);
 
         if (sourcePad != null)
         {

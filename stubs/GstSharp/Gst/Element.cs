@@ -45,7 +45,8 @@ public class Element : Object
 
     public static string StateGetName(State state) => Marshal.PtrToStringUTF8(gst_element_state_get_name(state)) ?? "";
 
-    public bool SyncStateWithParent() => gst_element_sync_state_with_parent(Handle);
+    // The state the element is going to (GST_STATE_TARGET).
+    public State TargetState => (State)Marshal.ReadInt32(Handle, ElementTargetState);
 
     public bool Link(Element dest) => gst_element_link(Handle, dest.Handle);
 

@@ -15,6 +15,8 @@ internal static class GstNative
     internal const int EventTypeOffset = 64;
     internal const int MessageTypeOffset = 64, MessageTimestamp = 72, MessageSrc = 80;
     internal const int BufferPts = 72, BufferDuration = 88;
+    // GstElement: GstObject (88 bytes), state_lock, state_cond, state_cookie, then target_state.
+    internal const int ElementTargetState = 124;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate PadProbeReturn PadProbeNative(IntPtr pad, IntPtr info, IntPtr data);
@@ -40,7 +42,6 @@ internal static class GstNative
     [DllImport(GstLib)] internal static extern StateChangeReturn gst_element_get_state(IntPtr element, out State state, out State pending, ulong timeout);
     [DllImport(GstLib)] internal static extern StateChangeReturn gst_element_set_state(IntPtr element, State state);
     [DllImport(GstLib)] internal static extern IntPtr gst_element_state_get_name(State state);
-    [DllImport(GstLib)] internal static extern bool gst_element_sync_state_with_parent(IntPtr element);
     [DllImport(GstLib)] internal static extern bool gst_element_link(IntPtr src, IntPtr dest);
     [DllImport(GstLib)] internal static extern void gst_element_unlink(IntPtr src, IntPtr dest);
     [DllImport(GstLib)] internal static extern bool gst_element_query_duration(IntPtr element, Format format, out long duration);
