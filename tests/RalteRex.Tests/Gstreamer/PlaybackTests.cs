@@ -155,14 +155,17 @@ public class PlaybackTests
         Assert.Equal(0, process.ExitCode);
     }
 
-    /// <summary>Starts the playback and asks its video tee for an RGBA branch of the given size.</summary>
+    /// <summary>
+    /// Starts the playback and asks its video tee for an RGBA branch of the given size. The branch
+    /// is asked for in the tee-created callback, as the program does, so it is linked before the
+    /// first frame passes the tee (a short file could otherwise play out before it is linked).
+    /// </summary>
     internal static async Task<IVideoBranch> StartBranch(GstPlaybackBase playback, GstStreamEventSource events, Size size)
     {
-        var teeCreated = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        events.OnVideoTeeCreated += (_, _) => teeCreated.TrySetResult();
+        var branch = new TaskCompletionSource<IVideoBranch>(TaskCreationOptions.RunContinuationsAsynchronously);
+        events.OnVideoTeeCreated += (_, _) => branch.TrySetResult(playback.RequestVideoBranch(size, "RGBA", false)!);
         await playback.Start();
-        await teeCreated.Task.WaitAsync(Patience);
-        return playback.RequestVideoBranch(size, "RGBA", false)!;
+        return await branch.Task.WaitAsync(Patience);
     }
 
     /// <summary>The size of the next frame the branch delivers (inspect sees the frame first).</summary>
