@@ -339,6 +339,18 @@ public abstract class GstPlaybackBase : IAsyncDisposable
         foreach (var element in createdElements)
             element.SetState(bin.TargetState);
 
+        // The chain is linked from its far end back to its source, so data only enters it once it
+        // is linked through: a parser fixes its output caps on its first buffer, and with nothing
+        // after it yet it keeps the input's H.264 byte-stream, which the DVR's muxer refuses.
+        for (var i = linked.Count - 2; i >= 0; i--)
+        {
+            var source = linked[i];
+            var target = linked[i + 1];
+            // A failed element link is tried once more before an exception is thrown.
+            if (!source.Link(target) && !source.Link(target))
+                throw new InvalidOperationException("Failed to link " + source.Name + " to " + target.Name);
+        }
+
         if (sourcePad != null)
         {
             if (linked.Count == 0)
@@ -353,15 +365,6 @@ public abstract class GstPlaybackBase : IAsyncDisposable
 
             if (sourcePad.Link(sinkPad) != PadLinkReturn.Ok)
                 throw new InvalidOperationException("Failed to link pad " + sourcePad.Name + " to " + first.Name);
-        }
-
-        for (var i = 0; i < linked.Count - 1; i++)
-        {
-            var source = linked[i];
-            var target = linked[i + 1];
-            // A failed element link is tried once more before an exception is thrown.
-            if (!source.Link(target) && !source.Link(target))
-                throw new InvalidOperationException("Failed to link " + source.Name + " to " + target.Name);
         }
 
         var group = new LinkedElements(elementDefinitions, created, linked, connectedSignals);
