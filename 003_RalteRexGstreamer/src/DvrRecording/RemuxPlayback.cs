@@ -460,8 +460,12 @@ public class RemuxPlayback : GstPlaybackBase
         if (buffer is null || buffer.Pts == GstClockTimeNone)
             return PadProbeReturn.Ok;
 
-        // Audio is measured against the same video composition start, so both streams are cut at
-        // the same offset.
+        // Audio is measured against the same composition start as video, so both streams are cut
+        // at the same offset. After the seek each stream runs on its own thread and audio may come
+        // first; its first buffer then starts the composition rather than being dropped unmeasured.
+        if (_compositionStartPts == GstClockTimeNone)
+            _compositionStartPts = buffer.Pts;
+
         var sincePts = (ulong)(_compositionStartPts != GstClockTimeNone && buffer.Pts > _compositionStartPts
             ? buffer.Pts - _compositionStartPts
             : 0);
